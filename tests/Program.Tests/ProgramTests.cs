@@ -1,0 +1,112 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Xunit;
+
+namespace Program.Tests;
+
+public class ProgramTests
+{
+    const string Refusal = "Host identity refused. Windows TPM and operator enrollment are required; no automatic re-key or software fallback.";
+
+    // Runs the built program as its users do: `dotnet Program.dll ARGS`, with standard input piped.
+    static (int Exit, string Output, string Error) Run(string[] args, string input = "")
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Program.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output, error.Result);
+    }
+
+    static string Device(string key, string payload, string signature, string extra = "") =>
+        $"{{\"publicKey\":\"{key}\",\"payload\":\"{payload}\",\"signature\":\"{signature}\"{extra}}}";
+
+    static string SignedDevice(ECCurve curve, byte[] payload, out ECDsa ecdsa)
+    {
+        ecdsa = ECDsa.Create(curve);
+        var signature = ecdsa.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        return Device(Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()), Convert.ToBase64String(payload), Convert.ToBase64String(signature));
+    }
+
+    [Fact]
+    public void ProtocolSelfTestReportsAllCasesWithoutTheTpm()
+    {
+        var (exit, output, _) = Run(["protocol-selftest"]);
+        Assert.Equal(0, exit);
+        var summary = JsonDocument.Parse(output).RootElement;
+        Assert.Equal(4, summary.GetProperty("positive").GetInt32());
+        Assert.Equal(16, summary.GetProperty("negative").GetInt32());
+        Assert.False(summary.GetProperty("windowsTpmExecuted").GetBoolean());
+    }
+
+    [Fact]
+    public void VerifyDeviceAcceptsAP256Signature()
+    {
+        var input = SignedDevice(ECCurve.NamedCurves.nistP256, "device payload"u8.ToArray(), out var ecdsa);
+        using (ecdsa)
+        {
+            var (exit, output, _) = Run(["verify-device"], input);
+            Assert.Equal(0, exit);
+            Assert.Equal("{\"verified\":true}", output.Trim());
+        }
+    }
+
+    [Theory]
+    [InlineData("changed payload")]
+    [InlineData("fourth property")]
+    [InlineData("property twice")]
+    [InlineData("trailing newline")]
+    [InlineData("P-384 key")]
+    [InlineData("empty")]
+    public void VerifyDeviceRefuses(string fault)
+    {
+        var payload = "device payload"u8.ToArray();
+        var curve = fault == "P-384 key" ? ECCurve.NamedCurves.nistP384 : ECCurve.NamedCurves.nistP256;
+        var valid = SignedDevice(curve, payload, out var ecdsa);
+        using (ecdsa)
+        {
+            var doc = JsonDocument.Parse(valid).RootElement;
+            string Part(string name) => doc.GetProperty(name).GetString()!;
+            var input = fault switch
+            {
+                "changed payload" => Device(Part("publicKey"), Convert.ToBase64String("device payloaD"u8), Part("signature")),
+                "fourth property" => Device(Part("publicKey"), Part("payload"), Part("signature"), ",\"extra\":\"\""),
+                "property twice" => Device(Part("publicKey"), Part("payload"), Part("signature"), $",\"payload\":\"{Part("payload")}\""),
+                "trailing newline" => Device(Part("publicKey"), Part("payload") + "\\n", Part("signature")),
+                "empty" => "",
+                _ => valid,
+            };
+            var (exit, output, error) = Run(["verify-device"], input);
+            Assert.Equal(1, exit);
+            Assert.Equal("", output);
+            Assert.Equal(Refusal, error.Trim());
+        }
+    }
+
+    [Theory]
+    [InlineData("initialize")]
+    [InlineData("identity")]
+    [InlineData("sign")]
+    [InlineData("audit-selftest")]
+    [InlineData("")]
+    [InlineData("unknown")]
+    [InlineData("verify-device extra")]
+    public void RefusesWindowsCommandsOffWindowsAndWrongArguments(string command)
+    {
+        var (exit, output, error) = Run(command.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        Assert.Equal(1, exit);
+        Assert.Equal("", output);
+        Assert.Equal(Refusal, error.Trim());
+    }
+}
