@@ -32,9 +32,9 @@ public class ProgramTests
     static string Device(string key, string payload, string signature, string extra = "") =>
         $"{{\"publicKey\":\"{key}\",\"payload\":\"{payload}\",\"signature\":\"{signature}\"{extra}}}";
 
-    static string SignedDevice(ECCurve curve, byte[] payload, out ECDsa ecdsa)
+    static string SignedDevice(ECCurve curve, byte[] payload)
     {
-        ecdsa = ECDsa.Create(curve);
+        using var ecdsa = ECDsa.Create(curve);
         var signature = ecdsa.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         return Device(Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()), Convert.ToBase64String(payload), Convert.ToBase64String(signature));
     }
@@ -53,13 +53,9 @@ public class ProgramTests
     [Fact]
     public void VerifyDeviceAcceptsAP256Signature()
     {
-        var input = SignedDevice(ECCurve.NamedCurves.nistP256, "device payload"u8.ToArray(), out var ecdsa);
-        using (ecdsa)
-        {
-            var (exit, output, _) = Run(["verify-device"], input);
-            Assert.Equal(0, exit);
-            Assert.Equal("{\"verified\":true}", output.Trim());
-        }
+        var (exit, output, _) = Run(["verify-device"], SignedDevice(ECCurve.NamedCurves.nistP256, "device payload"u8.ToArray()));
+        Assert.Equal(0, exit);
+        Assert.Equal("{\"verified\":true}", output.Trim());
     }
 
     [Theory]
@@ -73,25 +69,22 @@ public class ProgramTests
     {
         var payload = "device payload"u8.ToArray();
         var curve = fault == "P-384 key" ? ECCurve.NamedCurves.nistP384 : ECCurve.NamedCurves.nistP256;
-        var valid = SignedDevice(curve, payload, out var ecdsa);
-        using (ecdsa)
+        var valid = SignedDevice(curve, payload);
+        var doc = JsonDocument.Parse(valid).RootElement;
+        string Part(string name) => doc.GetProperty(name).GetString()!;
+        var input = fault switch
         {
-            var doc = JsonDocument.Parse(valid).RootElement;
-            string Part(string name) => doc.GetProperty(name).GetString()!;
-            var input = fault switch
-            {
-                "changed payload" => Device(Part("publicKey"), Convert.ToBase64String("device payloaD"u8), Part("signature")),
-                "fourth property" => Device(Part("publicKey"), Part("payload"), Part("signature"), ",\"extra\":\"\""),
-                "property twice" => Device(Part("publicKey"), Part("payload"), Part("signature"), $",\"payload\":\"{Part("payload")}\""),
-                "trailing newline" => Device(Part("publicKey"), Part("payload") + "\\n", Part("signature")),
-                "empty" => "",
-                _ => valid,
-            };
-            var (exit, output, error) = Run(["verify-device"], input);
-            Assert.Equal(1, exit);
-            Assert.Equal("", output);
-            Assert.Equal(Refusal, error.Trim());
-        }
+            "changed payload" => Device(Part("publicKey"), Convert.ToBase64String("device payloaD"u8), Part("signature")),
+            "fourth property" => Device(Part("publicKey"), Part("payload"), Part("signature"), ",\"extra\":\"\""),
+            "property twice" => Device(Part("publicKey"), Part("payload"), Part("signature"), $",\"payload\":\"{Part("payload")}\""),
+            "trailing newline" => Device(Part("publicKey"), Part("payload") + "\\n", Part("signature")),
+            "empty" => "",
+            _ => valid,
+        };
+        var (exit, output, error) = Run(["verify-device"], input);
+        Assert.Equal(1, exit);
+        Assert.Equal("", output);
+        Assert.Equal(Refusal, error.Trim());
     }
 
     [Theory]
