@@ -32,11 +32,11 @@ public class ProgramTests
     static string Device(string key, string payload, string signature, string extra = "") =>
         $"{{\"publicKey\":\"{key}\",\"payload\":\"{payload}\",\"signature\":\"{signature}\"{extra}}}";
 
-    static string SignedDevice(ECCurve curve, byte[] payload)
+    static (string Key, string Payload, string Signature) Signed(ECCurve curve, byte[] payload)
     {
         using var ecdsa = ECDsa.Create(curve);
         var signature = ecdsa.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        return Device(Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()), Convert.ToBase64String(payload), Convert.ToBase64String(signature));
+        return (Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo()), Convert.ToBase64String(payload), Convert.ToBase64String(signature));
     }
 
     [Fact]
@@ -53,7 +53,8 @@ public class ProgramTests
     [Fact]
     public void VerifyDeviceAcceptsAP256Signature()
     {
-        var (exit, output, _) = Run(["verify-device"], SignedDevice(ECCurve.NamedCurves.nistP256, "device payload"u8.ToArray()));
+        var (key, payload, signature) = Signed(ECCurve.NamedCurves.nistP256, "device payload"u8.ToArray());
+        var (exit, output, _) = Run(["verify-device"], Device(key, payload, signature));
         Assert.Equal(0, exit);
         Assert.Equal("{\"verified\":true}", output.Trim());
     }
@@ -67,19 +68,16 @@ public class ProgramTests
     [InlineData("empty")]
     public void VerifyDeviceRefuses(string fault)
     {
-        var payload = "device payload"u8.ToArray();
         var curve = fault == "P-384 key" ? ECCurve.NamedCurves.nistP384 : ECCurve.NamedCurves.nistP256;
-        var valid = SignedDevice(curve, payload);
-        var doc = JsonDocument.Parse(valid).RootElement;
-        string Part(string name) => doc.GetProperty(name).GetString()!;
+        var (key, payload, signature) = Signed(curve, "device payload"u8.ToArray());
         var input = fault switch
         {
-            "changed payload" => Device(Part("publicKey"), Convert.ToBase64String("device payloaD"u8), Part("signature")),
-            "fourth property" => Device(Part("publicKey"), Part("payload"), Part("signature"), ",\"extra\":\"\""),
-            "property twice" => Device(Part("publicKey"), Part("payload"), Part("signature"), $",\"payload\":\"{Part("payload")}\""),
-            "trailing newline" => Device(Part("publicKey"), Part("payload") + "\\n", Part("signature")),
+            "changed payload" => Device(key, Convert.ToBase64String("device payloaD"u8), signature),
+            "fourth property" => Device(key, payload, signature, ",\"extra\":\"\""),
+            "property twice" => Device(key, payload, signature, $",\"payload\":\"{payload}\""),
+            "trailing newline" => Device(key, payload + "\\n", signature),
             "empty" => "",
-            _ => valid,
+            _ => Device(key, payload, signature),
         };
         var (exit, output, error) = Run(["verify-device"], input);
         Assert.Equal(1, exit);
