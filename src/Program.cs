@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-const string Name = "Dravifen.Sandbox.Host.v1";
+const string KeyName = "Dravifen.Sandbox.Host.v1";
 
 static string Digest(byte[] data) =>
     Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
@@ -135,8 +135,8 @@ static void RunWindows(string[] args)
   if (args[0] == "initialize")
   {
     // An existing key is never replaced, so initialize cannot re-key the machine.
-    if (CngKey.Exists(Name, provider, CngKeyOpenOptions.MachineKey)) throw new InvalidOperationException();
-    using var key = CngKey.Create(CngAlgorithm.ECDsaP256, Name, new()
+    if (CngKey.Exists(KeyName, provider, CngKeyOpenOptions.MachineKey)) throw new InvalidOperationException();
+    using var key = CngKey.Create(CngAlgorithm.ECDsaP256, KeyName, new()
     {
       Provider = provider,
       ExportPolicy = CngExportPolicies.None,
@@ -149,7 +149,7 @@ static void RunWindows(string[] args)
   }
 
   // Silent fails instead of showing UI when the key cannot be opened.
-  using var opened = CngKey.Open(Name, provider, CngKeyOpenOptions.MachineKey | CngKeyOpenOptions.Silent);
+  using var opened = CngKey.Open(KeyName, provider, CngKeyOpenOptions.MachineKey | CngKeyOpenOptions.Silent);
   Check(opened);
   using var ecdsa = new ECDsaCng(opened);
   var publicSpki = ecdsa.ExportSubjectPublicKeyInfo();
