@@ -57,14 +57,13 @@ static bool Valid(byte[] data, string host, long now)
   // field 2.
   if (fields.Length == 7)
   {
-    var fieldsValid = fields[0] == "Dravifen.RegisteredEmulator.Control.v1"
+    return fields[0] == "Dravifen.RegisteredEmulator.Control.v1"
         && fields[1] == host
         && Hex(fields[2], 32)
         && Hex(fields[3], 64)
         && fields[4] is "heartbeat" or "release" or "poll"
         && Time(fields[5])
         && Hex(fields[6], 64);
-    return fieldsValid;
   }
   if (fields.Length != 8 || fields[0] != "Dravifen.RegisteredEmulator.Approve.v1") return false;
   return Hex(fields[1], 32)
