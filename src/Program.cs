@@ -11,7 +11,7 @@ const string KeyName = "Dravifen.Sandbox.Host.v1";
 static string Digest(byte[] data) =>
     Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
-static bool Hex(string s, int n) => s.Length == n && s.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+static bool Hex(string text, int length) => text.Length == length && text.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 
 static byte[] Decode(string encoded)
 {
@@ -201,12 +201,12 @@ static void RunWindows(string[] args)
 }
 
 [SupportedOSPlatform("windows")]
-static void Check(CngKey k)
+static void Check(CngKey key)
 {
-  if (k.Provider != CngProvider.MicrosoftPlatformCryptoProvider
-      || k.ExportPolicy != CngExportPolicies.None
-      || k.Algorithm != CngAlgorithm.ECDsaP256
-      || !k.IsMachineKey || k.IsEphemeral)
+  if (key.Provider != CngProvider.MicrosoftPlatformCryptoProvider
+      || key.ExportPolicy != CngExportPolicies.None
+      || key.Algorithm != CngAlgorithm.ECDsaP256
+      || !key.IsMachineKey || key.IsEphemeral)
     throw new CryptographicException();
 }
 static byte[] Frame(params string[] fields)
